@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-internal static class Setup
+internal static partial class Setup
 {
     private const string AppName = "Eltario Editor";
     private const string AppSlug = "vscode";
@@ -14,7 +14,7 @@ internal static class Setup
     private const string Release = "1.0.0-4e1a463c66d4";
     private const string AppExecutable = "Eltario.App.exe";
     private const string RegistryPath = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Eltario-vscode";
-    private static readonly string[][] Payload = new string[][] { new string[] { AppExecutable, "ed262652aac476ecfe58312c84afeda04eeee584f11d0550629fab45d093a038" }, new string[] { "Microsoft.Web.WebView2.Core.dll", "88a3b62f45225a811cdb85df6dfd95c2bff9a0e43e3b04f813b125eaca56cc9f" }, new string[] { "Microsoft.Web.WebView2.WinForms.dll", "29fc954c3fde1749817d158f3dd5ebe9efd3b3ce9708d86092fb1e9f023a1cb0" }, new string[] { "WebView2Loader.dll", "462b36fd1be6ca9f7563466a89e57c41ef4a4def3e0a84fa885d203aea4a3aaf" }, new string[] { "LICENSE.txt", "0af8f1b807512aae39c2ac1aa4d0cae65cabecb6fd554b8439a5162a0d6eca55" }, new string[] { "NOTICE.txt", "106423785c5b7eba0a8e61d1837f2132e9c828e20ad530f565d981c1df60dd90" } };
+    private static readonly string[][] Payload = new string[][] { new string[] { AppExecutable, AppHash }, new string[] { "Microsoft.Web.WebView2.Core.dll", "88a3b62f45225a811cdb85df6dfd95c2bff9a0e43e3b04f813b125eaca56cc9f" }, new string[] { "Microsoft.Web.WebView2.WinForms.dll", "29fc954c3fde1749817d158f3dd5ebe9efd3b3ce9708d86092fb1e9f023a1cb0" }, new string[] { "WebView2Loader.dll", "462b36fd1be6ca9f7563466a89e57c41ef4a4def3e0a84fa885d203aea4a3aaf" }, new string[] { "LICENSE.txt", "0af8f1b807512aae39c2ac1aa4d0cae65cabecb6fd554b8439a5162a0d6eca55" }, new string[] { "NOTICE.txt", "106423785c5b7eba0a8e61d1837f2132e9c828e20ad530f565d981c1df60dd90" } };
 
     private static string Root
     {
